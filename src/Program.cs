@@ -65,9 +65,10 @@ namespace GamingPostureManager {
             }
 
             if (!isListening) {
-                // Fallback: if the server is not listening, open index.html directly
+                // Fallback: if the server is not listening, end it and open index.html directly
                 string indexPath = Path.Combine(appDir, "index.html");
                 if (File.Exists(indexPath)) {
+                    try { if (!psProcess.HasExited) psProcess.Kill(); } catch { }
                     Process.Start(indexPath);
                     return;
                 }
